@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class Match3Border : MonoBehaviour
+{
+    public Sprite[] spriteList;
+}
