@@ -684,7 +684,10 @@ public class Match3FigureProp : MonoBehaviour
                 if (animator == null) // сразу удаляю фишку при создании фишки (частичный удар при создании?), а не тогда как в commonScene есть анимируемые фишки
                     Destroy(gameObject);
                 else
+                {
                     PlayAnimation("FigureTryDelete"); // можно будет перегружать проигрывание анимации разрушения в зависимости от уровня жизни фишки
+                    Destroy(gameObject, deletingStageDelay);
+                }
                 return false;
             }
         }
@@ -718,6 +721,7 @@ public class Match3FigureProp : MonoBehaviour
         {
             animator.SetBool(rocketLaunchAnimatorVariable, true);
             destroyLanding = GetRocketDestination2();
+            Invoke("LaunchRocket", deletingStageDelay);
         }
         if (destroyLanding != Vector3.zero)
             return; // ракета после удаления фишки без движения взлетит вне поля - удалится ниже звпуском подготовленного сценария
@@ -733,6 +737,7 @@ public class Match3FigureProp : MonoBehaviour
         {
             // play animation
             animator.SetBool(deleteAnimatorVariable, true);
+            Destroy(gameObject, deletingStageDelay);
         }
     }
 

@@ -712,6 +712,11 @@ public class Match3SceneProp : MonoBehaviour
         dialogVisible = false;
     }
 
+    public void AddBooster(Match3Booster booster)
+    {
+        boosterList.Add(booster);
+    }
+
     public void AfterCreateSpecial(Match3FigureProp newFigure)
     {
         if (newFigure.IsGrass)

@@ -1,0 +1,483 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+/// <summary>
+/// A level of the example: its board (rows from the top, a token a cell) and its settings.
+/// Tokens: 0-5 a figure of that colour, h/v/c/x and a colour a row bomb, column bomb, bomb or cross,
+/// r a rainbow, . an empty cell, # a deleted cell.
+/// </summary>
+public class Level
+{
+    public string Name;
+    public string[] Layout;
+    public Match3SceneProp.RuleType Rule = Match3SceneProp.RuleType.Score;
+    public int Turns = 20;
+    public int Seconds;
+    public int[] Stars = { 300, 600, 900 };
+    public int Colors = 5;
+    public Action<Match3SceneProp> Setup;
+}
+
+/// <summary>
+/// The scenes of the game, built in code as Unity's scene loading would: the objects are made inactive,
+/// their fields set, then they are activated. Art is blank placeholders.
+/// </summary>
+public static class Scenes
+{
+    public const string LoadScene = "LoadScene";
+    public const string RoomScene = "RoomScene";
+    public const string ShopScene = "IAPScene";
+    public static readonly string[] Chapters = { "Chapter1", "Chapter2" };
+
+    public static readonly List<Level> Levels = new List<Level>
+    {
+        new Level
+        {
+            Name = "Level1",
+            Turns = 15,
+            Stars = new[] { 200, 400, 600 },
+            Layout = new[]
+            {
+                "0 1 2 3 4 0 1",
+                "2 3 4 0 1 2 3",
+                "4 0 1 2 3 4 0",
+                "1 2 3 4 0 1 2",
+                "3 4 0 1 1 3 1",
+                "0 1 2 3 4 0 1",
+                "2 3 4 0 1 2 3",
+            },
+        },
+        new Level
+        {
+            Name = "Level2",
+            Turns = 20,
+            Stars = new[] { 500, 1000, 1500 },
+            Layout = new[]
+            {
+                "# 1 2 3 4 0 #",
+                "2 3 4 0 1 2 3",
+                "4 0 1 2 3 4 0",
+                "1 2 3 4 0 1 2",
+                "3 4 0 1 2 3 4",
+                "0 1 2 3 4 0 1",
+                "# 3 4 0 1 2 #",
+            },
+        },
+    };
+
+    private static readonly string[] FigureParameters = { "Delete", "Selected", "Hint", "RainbowFactor", "SwapFactor", "RocketLaunch", "BoardFactor" };
+    private static readonly List<GameObject> built = new List<GameObject>();
+    private static GameObject holder;
+    private static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
+
+    public static void Register()
+    {
+        SceneManager.sceneLoaded -= OnSceneLoaded;
+        SceneManager.sceneLoaded += OnSceneLoaded;
+    }
+
+    private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
+    {
+        built.Clear();
+        var level = Levels.FirstOrDefault(item => item.Name == scene.name);
+        if (scene.name == LoadScene)
+        {
+            BuildLoadScene();
+        }
+        else if (scene.name == RoomScene)
+        {
+            BuildRoom();
+        }
+        else if (scene.name == ShopScene)
+        {
+            BuildShop();
+        }
+        else if (Chapters.Contains(scene.name))
+        {
+            BuildChapter(Array.IndexOf(Chapters, scene.name));
+        }
+        else if (level != null)
+        {
+            BuildLevel(level);
+        }
+        else
+        {
+            Debug.LogErrorFormat("No scene {0}", scene.name);
+        }
+        built.ForEach(root => root.SetActive(true));
+    }
+
+    private static void BuildLoadScene()
+    {
+        var root = Root("GameController");
+        var game = root.AddComponent<GameController>();
+        game.LevelList = Levels.Select(level => level.Name).ToArray();
+        game.ChapterList = Chapters;
+        game.Purchase = root.AddComponent<IAPPurchaser>();
+        game.GooglePlay = root.AddComponent<GooglePlayController>();
+        game.RewardAds = root.AddComponent<AdsController>();
+        root.AddComponent<AudioSource>();
+        root.AddComponent<MusicController>().clipList = Enumerable.Range(0, Chapters.Length + 1)
+            .Select(index => AudioClip.Create("music" + index, 1, 1, 44100, false))
+            .ToArray();
+    }
+
+    private static void BuildRoom()
+    {
+        MakeCamera(0, 0, 5);
+        Root("Room").AddComponent<RoomController>();
+        var chat = Make(Root("Canvas"), "CatChat", 0, 1);
+        chat.AddComponent<Button>();
+        Label(chat, "CatText", string.Empty);
+        var cat = Root("Cat", 0, -2);
+        cat.AddComponent<Animator>().parameters = Parameters("IsSmile");
+        Collider(cat, 2, 2);
+        Set(cat.AddComponent<CatController>(), "CatChat", chat.GetComponent<Button>());
+        Collider(Root("Map", -2, 3), 2, 2);
+        Collider(Root("Chest", 2, 3), 2, 2);
+    }
+
+    private static void BuildChapter(int chapter)
+    {
+        MakeCamera(0, 0, 5);
+        var map = Root("ChapterMap");
+        var controller = map.AddComponent<ChapterController>();
+        Collider(Make(map, "House", 0, -3), 2, 2);
+        var first = chapter * GameController.levelInChapter;
+        var count = Math.Max(0, Math.Min(Levels.Count - first, GameController.levelInChapter));
+        var islands = new List<IslandController>();
+        for (var i = 0; i < count; i++)
+        {
+            if (i % 3 == 0)
+            {
+                islands.Add(Make(map, "Island" + (islands.Count + 1), 0, 4 * islands.Count).AddComponent<IslandController>());
+            }
+            var icon = Make(islands.Last().gameObject, "Level" + (first + i + 1), 2 * (i % 3) - 2, i % 3);
+            Collider(icon, 1.5f, 1.5f);
+            icon.AddComponent<Animation>();
+            var levelIcon = icon.AddComponent<LevelIconController>();
+            levelIcon.LevelIndex = first + i;
+            levelIcon.icon = icon.AddComponent<SpriteRenderer>();
+            levelIcon.spriteList = Sprites("level", 3);
+            levelIcon.arrow = Make(icon, "Arrow", 0, 1);
+            levelIcon.arrow.SetActive(false);
+        }
+        if (chapter + 1 < Chapters.Length)
+        {
+            var icon = Make(map, "Chapter" + (chapter + 2), 0, 4 * islands.Count + 2);
+            Collider(icon, 1.5f, 1.5f);
+            var chapterIcon = icon.AddComponent<ChapterIconController>();
+            chapterIcon.LevelIndex = (chapter + 1) * GameController.levelInChapter;
+            chapterIcon.icon = icon.AddComponent<SpriteRenderer>();
+            chapterIcon.spriteList = Sprites("chapter", 3);
+        }
+        controller.islandList = islands.ToArray();
+    }
+
+    private static void BuildShop()
+    {
+        MakeCamera(0, 0, 5);
+        var shop = Root("Shop");
+        var sheepChat = Make(shop, "SheepChat", 0, 3);
+        Label(sheepChat, "SheepText", string.Empty);
+        var flowers = Make(shop, "FlowerButton", 3, -4);
+        Label(flowers, "FlowerText", "Цветы");
+        var products = new[] { IAPPurchaser.MinPurchase, "coin_base", "coin_max", "coin_start", "coin_sale" };
+        var prices = new[] { IAPPurchaser.MinHardPrice, 50, 150, 30, 100 };
+        for (var i = 0; i < products.Length; i++)
+        {
+            var itemObject = Make(shop, products[i], 2 * (i % 3) - 2, 1 - 2 * (i / 3));
+            Collider(itemObject, 1.5f, 1.5f);
+            var item = itemObject.AddComponent<IAPItem>();
+            item.iapGoogleKey = products[i];
+            item.hardPrice = prices[i];
+            item.priceText = Label(itemObject, products[i] + "_price", string.Empty);
+            item.startOnly = products[i] == "coin_start";
+            item.saleOnly = products[i] == "coin_sale";
+        }
+        Collider(Root("ShopSheep", 0, -4), 2, 2);
+        var controller = shop.AddComponent<IAPController>();
+        controller.SheepChat = sheepChat.AddComponent<Button>();
+        controller.FlowerButton = flowers.AddComponent<Button>();
+        controller.StarText = Label(shop, "Coins", string.Empty);
+    }
+
+    public static void BuildLevel(Level level)
+    {
+        var height = level.Layout.Length;
+        var width = level.Layout[0].Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
+        MakeCamera((width - 1) / 2f, (height - 1) / 2f, Math.Max(height / 2f + 2, (width / 2f + 0.5f) * Screen.height / Screen.width));
+
+        var background = Root("BackGround", (width - 1) / 2f, (height - 1) / 2f);
+        background.AddComponent<SpriteRenderer>().sprite = Blank("background", (width + 2) * 100, (height + 4) * 100);
+
+        var sceneObject = Root("Match3Scene");
+        var scene = sceneObject.AddComponent<Match3SceneProp>();
+        Make(sceneObject, "Player").AddComponent<PlayerControlerMatch3>();
+        var cellEven = Blank("cell_even");
+        var cellOdd = Blank("cell_odd");
+        for (var y = 0; y < height; y++)
+        {
+            var tokens = level.Layout[height - 1 - y].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            for (var x = 0; x < width; x++)
+            {
+                var cellObject = Make(sceneObject, "Cell_" + x + "_" + y, x, y);
+                cellObject.AddComponent<SpriteRenderer>().sprite = (x + y) % 2 == 0 ? cellEven : cellOdd;
+                var cell = cellObject.AddComponent<Match3BoardCellProp>();
+                cell.X = x;
+                cell.Y = y;
+                cell.Deleted = tokens[x] == "#";
+                PlaceFigure(cell, tokens[x]);
+            }
+        }
+
+        scene.Title = level.Name;
+        scene.Width = width;
+        scene.Height = height;
+        scene.rule_type = level.Rule;
+        scene.StandartRuleTurnsNeed = level.Turns;
+        scene.StandartRuleTimeNeed = level.Seconds;
+        scene.StarsAwardValues = level.Stars;
+        scene.boardCellBackEven = cellEven;
+        scene.boardCellBackOdd = cellOdd;
+        scene.figureCollectionPrefab = Prefab("Match3FigureCollection");
+        scene.borderPrefab = Prefab("border").GetComponent<Match3Border>();
+        scene.dropPrefabList = Enumerable.Range(0, level.Colors).Select(id => Prefab("figure_" + id).GetComponent<Match3FigureProp>()).ToList();
+        scene.secretPrefabList = new List<Match3FigureProp>();
+        scene.DeleteListFigureRule = new DeleteFigureCountRule[0];
+        var compliment = Root("Compliment").AddComponent<Animator>();
+        compliment.parameters = new AnimatorControllerParameter[0];
+        Set(scene, "_complimentAnimator", compliment);
+        var comboFX = Root("ComboFX");
+        comboFX.AddComponent<Animator>();
+        Set(scene, "animatorCreateComboFX", comboFX.AddComponent<Match3AnimatorCombo>());
+        level.Setup?.Invoke(scene);
+
+        var sound = Root("LevelSound");
+        sound.AddComponent<AudioSource>();
+        var levelSound = sound.AddComponent<LevelSound>();
+        foreach (var field in typeof(LevelSound).GetFields().Where(field => field.FieldType == typeof(AudioClip)))
+        {
+            field.SetValue(levelSound, AudioClip.Create(field.Name, 1, 1, 44100, false));
+        }
+
+        BuildLevelGUI();
+    }
+
+    private static void BuildLevelGUI()
+    {
+        var canvas = Root("LevelGUI");
+        var gui = canvas.AddComponent<LevelGUI>();
+        gui.TurnText = Label(canvas, "Turns", string.Empty);
+        gui.ScoreText = Label(canvas, "Score", string.Empty);
+        gui.TaskList = Enumerable.Range(1, 3).Select(index =>
+        {
+            var taskObject = Make(canvas, "Task" + index);
+            var task = taskObject.AddComponent<Match3TaskGUI>();
+            task.image = Make(taskObject, "Task" + index + "Icon").AddComponent<Image>();
+            task.count = Label(taskObject, "Task" + index + "Count", string.Empty);
+            task.check = Make(taskObject, "Task" + index + "Check").AddComponent<Image>();
+            return task;
+        }).ToArray();
+
+        foreach (GameController.BonusType index in Enum.GetValues(typeof(GameController.BonusType)))
+        {
+            var bonusObject = Make(canvas, index.ToString());
+            var bonus = bonusObject.AddComponent<BonusButtonController>();
+            bonus.index = index;
+            Set(bonus, "BonusBtn", bonusObject.AddComponent<Button>());
+            Set(bonus, "CountText", Label(bonusObject, index + "Count", string.Empty));
+            Set(bonus, "BoosterImage", Make(bonusObject, index + "Icon").AddComponent<Image>());
+            Set(bonus, "CooldownImage", Make(bonusObject, index + "Cooldown").AddComponent<Image>());
+        }
+
+        var dialogObject = Make(canvas, "BonusDialog");
+        dialogObject.SetActive(false);
+        var dialog = dialogObject.AddComponent<BonusDialogController>();
+        Set(dialog, "MessageText", Label(dialogObject, "BonusMessage", string.Empty));
+        Set(dialog, "DailyBoostBtn", MakeButton(dialogObject, "BuyBoosterBtn"));
+        Set(dialog, "AdsBoostBtn", MakeButton(dialogObject, "AdsBoosterBtn"));
+        Set(dialog, "CountText", Label(dialogObject, "BonusCoins", string.Empty));
+        Set(dialog, "DailyBoostImage", Make(dialogObject, "BuyBoosterIcon").AddComponent<Image>());
+        Set(dialog, "AdsBoostImage", Make(dialogObject, "AdsBoosterIcon").AddComponent<Image>());
+        Set(dialog, "BoostList", Sprites("booster", 3));
+        dialog.CloseBtn = MakeButton(dialogObject, "CloseBonusBtn", "Закрыть");
+        gui.BonusDialog = dialog;
+
+        var introObject = Make(canvas, "IntroDialog");
+        introObject.SetActive(false);
+        var intro = introObject.AddComponent<IntroDialogController>();
+        intro.MainText = Label(introObject, "IntroTitle", string.Empty);
+        intro.QuestText = Label(introObject, "IntroSubtitle", string.Empty);
+        intro.ScoreText = Label(introObject, "IntroScore", string.Empty);
+        intro.starList = Enumerable.Range(1, 3).Select(index => Make(introObject, "Star" + index).AddComponent<Image>()).ToArray();
+        gui.IntroDialog = intro;
+        gui.PlayBtn = MakeButton(introObject, "PlayBtn", "Играть");
+        var boosterFigures = new[] { "h_bomb_", "c_bomb_" };
+        for (var i = 0; i < boosterFigures.Length; i++)
+        {
+            var boosterObject = Make(introObject, "Booster" + (i + 1));
+            var booster = boosterObject.AddComponent<Match3BoosterButton>();
+            boosterObject.AddComponent<Button>().onClick.AddListener(booster.Select);
+            booster.selectImage = Make(boosterObject, "Booster" + (i + 1) + "Select").AddComponent<Image>();
+            booster.selectImage.gameObject.SetActive(false);
+            booster.checkImage = Make(boosterObject, "Booster" + (i + 1) + "Check").AddComponent<Image>();
+            booster.checkImage.gameObject.SetActive(false);
+            booster.iconImage = Make(boosterObject, "Booster" + (i + 1) + "Icon").AddComponent<Image>();
+            booster.buyImage = Make(boosterObject, "Booster" + (i + 1) + "Buy").AddComponent<Image>();
+            booster.buyImage.gameObject.SetActive(false);
+            booster.disableImage = Make(boosterObject, "Booster" + (i + 1) + "Disable").AddComponent<Image>();
+            booster.disableImage.gameObject.SetActive(false);
+            booster.countImage = Make(boosterObject, "Booster" + (i + 1) + "CountImage").AddComponent<Image>();
+            booster.countText = Label(booster.countImage.gameObject, "Booster" + (i + 1) + "Count", "3");
+            booster.figurePrefabList = Enumerable.Range(0, 6).Select(id => Prefab(boosterFigures[i] + id).GetComponent<Match3FigureProp>()).ToArray();
+        }
+
+        gui.LoseDialog = Make(canvas, "LoseDialog");
+        gui.LoseDialog.SetActive(false);
+        Label(gui.LoseDialog, "LoseText", "Ходы закончились");
+        gui.BuyTurnBtn = MakeButton(gui.LoseDialog, "BuyTurnsBtn", "Ещё ходы за 1 монету");
+        gui.LeaveBtn = MakeButton(gui.LoseDialog, "LeaveBtn", "В комнату");
+    }
+
+    private static void PlaceFigure(Match3BoardCellProp cell, string token)
+    {
+        if (token == "." || token == "#")
+        {
+            return;
+        }
+
+        var name = char.IsDigit(token[0]) ? "figure_" + token
+            : token == "r" ? "r_bomb"
+            : token[0] switch { 'h' => "h_bomb_", 'v' => "v_bomb_", 'c' => "c_bomb_", _ => "cross_" } + token.Substring(1);
+        var figureObject = Object.Instantiate(Prefab(name));
+        figureObject.name = name;
+        figureObject.transform.SetParent(cell.transform);
+        figureObject.transform.localPosition = Vector3.zero;
+        figureObject.GetComponent<Match3FigureProp>().parentCell = cell;
+    }
+
+    public static GameObject Prefab(string name)
+    {
+        if (!holder)
+        {
+            BuildPrefabs();
+        }
+
+        return prefabs[name];
+    }
+
+    // The prefabs sit under an inactive holder kept across scene loads, so that their copies are active.
+    private static void BuildPrefabs()
+    {
+        prefabs.Clear();
+        holder = new GameObject("Prefabs");
+        holder.SetActive(false);
+        Object.DontDestroyOnLoad(holder);
+
+        var standart = new List<GameObject>();
+        var super = new List<GameObject>();
+        var special = new List<GameObject>();
+        for (var id = 0; id < 6; id++)
+        {
+            standart.Add(FigurePrefab("figure_" + id, id).gameObject);
+            super.Add(FigurePrefab("h_bomb_" + id, id, 4).gameObject);
+            super.Add(FigurePrefab("v_bomb_" + id, id, 4).gameObject);
+            super.Add(FigurePrefab("c_bomb_" + id, id, 5).gameObject);
+            special.Add(FigurePrefab("cross_" + id, id, 0).gameObject);
+        }
+        super.Add(FigurePrefab("r_bomb", -1, 5).gameObject);
+
+        var collectionObject = Make(holder, "Match3FigureCollection");
+        var collection = collectionObject.AddComponent<Match3FigureCollection>();
+        collection.StandartFigureObject = standart.ToArray();
+        collection.SuperFigure = super.ToArray();
+        collection.SpecialFigure = special.ToArray();
+        prefabs[collectionObject.name] = collectionObject;
+
+        var border = Make(holder, "border");
+        border.AddComponent<SpriteRenderer>();
+        border.AddComponent<Match3Border>().spriteList = Sprites("border", 24);
+        prefabs[border.name] = border;
+    }
+
+    // A figure's prefab: the colour, a collider for clicks, an animator with the figure's parameters, a sprite.
+    private static Match3FigureProp FigurePrefab(string name, int id, int countCreate = -1)
+    {
+        var figureObject = Make(holder, name);
+        var figure = figureObject.AddComponent<Match3FigureProp>();
+        figure.ID = id;
+        figure.IsCanMove = true;
+        figure.IsBoomWhenDelete = countCreate >= 0;
+        figure.CountCreate = Math.Max(countCreate, 0);
+        figureObject.AddComponent<BoxCollider>();
+        figureObject.AddComponent<Animator>().parameters = Parameters(FigureParameters);
+        var sprite = Make(figureObject, "sprite").AddComponent<SpriteRenderer>();
+        sprite.sprite = Blank(name);
+        sprite.sortingLayerName = Match3FigureProp.contentSortLayerStr;
+        prefabs[name] = figureObject;
+        return figure;
+    }
+
+    private static GameObject Root(string name, float x = 0, float y = 0)
+    {
+        var gameObject = new GameObject(name);
+        gameObject.SetActive(false);
+        gameObject.transform.position = new Vector3(x, y);
+        built.Add(gameObject);
+        return gameObject;
+    }
+
+    private static GameObject Make(GameObject parent, string name, float x = 0, float y = 0)
+    {
+        var gameObject = new GameObject(name);
+        gameObject.transform.SetParent(parent.transform);
+        gameObject.transform.localPosition = new Vector3(x, y);
+        return gameObject;
+    }
+
+    private static void MakeCamera(float x, float y, float size)
+    {
+        var camera = Root("Main Camera", x, y).AddComponent<Camera>();
+        camera.transform.position = new Vector3(x, y, -10);
+        camera.orthographicSize = size;
+    }
+
+    private static Text Label(GameObject parent, string name, string text)
+    {
+        var label = Make(parent, name).AddComponent<Text>();
+        label.text = text;
+        return label;
+    }
+
+    private static Button MakeButton(GameObject parent, string name, string text = "")
+    {
+        var button = Make(parent, name).AddComponent<Button>();
+        Label(button.gameObject, name + "Text", text);
+        return button;
+    }
+
+    private static void Collider(GameObject gameObject, float width, float height)
+    {
+        gameObject.AddComponent<BoxCollider2D>().size = new Vector2(width, height);
+    }
+
+    private static AnimatorControllerParameter[] Parameters(params string[] names) =>
+        names.Select(name => new AnimatorControllerParameter { name = name }).ToArray();
+
+    private static Sprite Blank(string name, int width = 100, int height = 100) =>
+        Sprite.Create(new Texture2D(width, height) { name = name }, new Rect(0, 0, width, height), new Vector2(0.5f, 0.5f), 100);
+
+    private static Sprite[] Sprites(string name, int count) =>
+        Enumerable.Range(0, count).Select(index => Blank(name + index)).ToArray();
+
+    // A field that Unity would fill from the scene, private ones included.
+    private static void Set(object target, string field, object value) =>
+        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
+}
