@@ -140,7 +140,9 @@ public static class Program
     public static string Screen()
     {
         var text = new System.Text.StringBuilder();
-        text.AppendLine("== " + SceneManager.GetActiveScene().name);
+        var camera = Camera.main;
+        text.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, "== {0} (camera at {1:0.#},{2:0.#})",
+            SceneManager.GetActiveScene().name, camera == null ? 0 : camera.transform.position.x, camera == null ? 0 : camera.transform.position.y));
         foreach (var label in Object.FindObjectsOfType<Text>().Where(label => label.enabled && label.text.Length > 0))
         {
             text.AppendLine("  " + label.name + ": " + label.text);
@@ -150,9 +152,19 @@ public static class Program
         {
             text.AppendLine("  buttons: " + string.Join(", ", buttons));
         }
+        foreach (var animator in Object.FindObjectsOfType<Animator>().Where(animator => animator.GetComponent<Match3FigureProp>() == null))
+        {
+            var state = animator.parameters.Where(parameter => animator.GetBool(parameter.name)).Select(parameter => parameter.name).Append(animator.PlayedState);
+            if (state.Any(item => item != null))
+            {
+                text.AppendLine("  " + animator.name + " animator: " + string.Join(", ", state.Where(item => item != null)));
+            }
+        }
         foreach (var box in Object.FindObjectsOfType<BoxCollider2D>())
         {
-            text.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, "  {0} @ {1:0.#},{2:0.#}", box.name, box.transform.position.x, box.transform.position.y));
+            var sprite = box.GetComponent<SpriteRenderer>();
+            text.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, "  {0} @ {1:0.#},{2:0.#}{3}", box.name, box.transform.position.x, box.transform.position.y,
+                sprite == null || sprite.sprite == null ? string.Empty : " [" + sprite.sprite.name + "]"));
         }
         var scene = Match3SceneProp.currentScene;
         if (scene != null && scene.board != null)

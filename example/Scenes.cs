@@ -71,6 +71,7 @@ public static class Scenes
         },
     };
 
+    private const float IslandStep = 4;
     private static readonly string[] FigureParameters = { "Delete", "Selected", "Hint", "RainbowFactor", "SwapFactor", "RocketLaunch", "BoardFactor" };
     private static readonly List<GameObject> built = new List<GameObject>();
     private static GameObject holder;
@@ -154,30 +155,29 @@ public static class Scenes
         var islands = new List<IslandController>();
         for (var i = 0; i < count; i++)
         {
-            if (i % 3 == 0)
-            {
-                islands.Add(Make(map, "Island" + (islands.Count + 1), 0, 4 * islands.Count).AddComponent<IslandController>());
-            }
-            var icon = Make(islands.Last().gameObject, "Level" + (first + i + 1), 2 * (i % 3) - 2, i % 3);
+            var island = Make(map, "Island" + (i + 1), 0, IslandStep * i);
+            islands.Add(island.AddComponent<IslandController>());
+            var icon = Make(island, "Level" + (first + i + 1), i % 2 == 0 ? -1 : 1, 0);
             Collider(icon, 1.5f, 1.5f);
             icon.AddComponent<Animation>();
             var levelIcon = icon.AddComponent<LevelIconController>();
             levelIcon.LevelIndex = first + i;
             levelIcon.icon = icon.AddComponent<SpriteRenderer>();
-            levelIcon.spriteList = Sprites("level", 3);
+            levelIcon.spriteList = Sprites("locked", "open", "three stars");
             levelIcon.arrow = Make(icon, "Arrow", 0, 1);
             levelIcon.arrow.SetActive(false);
         }
         if (chapter + 1 < Chapters.Length)
         {
-            var icon = Make(map, "Chapter" + (chapter + 2), 0, 4 * islands.Count + 2);
+            var icon = Make(map, "Chapter" + (chapter + 2), 0, IslandStep * islands.Count);
             Collider(icon, 1.5f, 1.5f);
             var chapterIcon = icon.AddComponent<ChapterIconController>();
             chapterIcon.LevelIndex = (chapter + 1) * GameController.levelInChapter;
             chapterIcon.icon = icon.AddComponent<SpriteRenderer>();
-            chapterIcon.spriteList = Sprites("chapter", 3);
+            chapterIcon.spriteList = Sprites("locked", "open", "three stars");
         }
         controller.islandList = islands.ToArray();
+        controller.maxHeight = IslandStep * islands.Count;
     }
 
     private static void BuildShop()
@@ -306,7 +306,7 @@ public static class Scenes
         Set(dialog, "CountText", Label(dialogObject, "BonusCoins", string.Empty));
         Set(dialog, "DailyBoostImage", Make(dialogObject, "BuyBoosterIcon").AddComponent<Image>());
         Set(dialog, "AdsBoostImage", Make(dialogObject, "AdsBoosterIcon").AddComponent<Image>());
-        Set(dialog, "BoostList", Sprites("booster", 3));
+        Set(dialog, "BoostList", Sprites("hammer", "chest", "resort"));
         dialog.CloseBtn = MakeButton(dialogObject, "CloseBonusBtn", "Закрыть");
         gui.BonusDialog = dialog;
 
@@ -403,7 +403,7 @@ public static class Scenes
 
         var border = Make(holder, "border");
         border.AddComponent<SpriteRenderer>();
-        border.AddComponent<Match3Border>().spriteList = Sprites("border", 24);
+        border.AddComponent<Match3Border>().spriteList = Enumerable.Range(0, 24).Select(index => Blank("border" + index)).ToArray();
         prefabs[border.name] = border;
     }
 
@@ -474,8 +474,7 @@ public static class Scenes
     private static Sprite Blank(string name, int width = 100, int height = 100) =>
         Sprite.Create(new Texture2D(width, height) { name = name }, new Rect(0, 0, width, height), new Vector2(0.5f, 0.5f), 100);
 
-    private static Sprite[] Sprites(string name, int count) =>
-        Enumerable.Range(0, count).Select(index => Blank(name + index)).ToArray();
+    private static Sprite[] Sprites(params string[] names) => names.Select(name => Blank(name)).ToArray();
 
     // A field that Unity would fill from the scene, private ones included.
     private static void Set(object target, string field, object value) =>

@@ -41,6 +41,11 @@ public class RoomController : MonoBehaviour
         {
             CheckMouseUp();
         }
+        else if (Input.GetMouseButton(0) && _pressedCat != null && !GetHits().Contains(_pressedCat.transform))
+        {
+            _pressedCat.OutCollider();
+            _pressedCat = null;
+        }
     }
 
     private void CheckMouseUp()
