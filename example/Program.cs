@@ -152,6 +152,11 @@ public static class Program
         {
             text.AppendLine("  buttons: " + string.Join(", ", buttons));
         }
+        var images = Object.FindObjectsOfType<Image>().Where(image => image.enabled).Select(image => image.name).ToArray();
+        if (images.Length > 0)
+        {
+            text.AppendLine("  images: " + string.Join(", ", images));
+        }
         foreach (var animator in Object.FindObjectsOfType<Animator>().Where(animator => animator.GetComponent<Match3FigureProp>() == null))
         {
             var state = animator.parameters.Where(parameter => animator.GetBool(parameter.name)).Select(parameter => parameter.name).Append(animator.PlayedState);

@@ -40,23 +40,23 @@ public static class Scenes
         new Level
         {
             Name = "Level1",
-            Turns = 15,
-            Stars = new[] { 200, 400, 600 },
+            Turns = 10,
+            Stars = new[] { 30, 60, 120 },
             Layout = new[]
             {
                 "0 1 2 3 4 0 1",
                 "2 3 4 0 1 2 3",
-                "4 0 1 2 3 4 0",
-                "1 2 3 4 0 1 2",
-                "3 4 0 1 1 3 1",
-                "0 1 2 3 4 0 1",
+                "4 0 2 2 3 4 0",
+                "2 2 3 1 1 4 2",
+                "3 1 1 0 1 3 4",
+                "0 1 2 3 4 1 1",
                 "2 3 4 0 1 2 3",
             },
         },
         new Level
         {
             Name = "Level2",
-            Turns = 20,
+            Turns = 2,
             Stars = new[] { 500, 1000, 1500 },
             Layout = new[]
             {
@@ -64,8 +64,8 @@ public static class Scenes
                 "2 3 4 0 1 2 3",
                 "4 0 1 2 3 4 0",
                 "1 2 3 4 0 1 2",
-                "3 4 0 1 2 3 4",
-                "0 1 2 3 4 0 1",
+                "3 4 0 2 2 3 1",
+                "0 2 2 3 4 0 1",
                 "# 3 4 0 1 2 #",
             },
         },
@@ -283,6 +283,7 @@ public static class Scenes
             task.image = Make(taskObject, "Task" + index + "Icon").AddComponent<Image>();
             task.count = Label(taskObject, "Task" + index + "Count", string.Empty);
             task.check = Make(taskObject, "Task" + index + "Check").AddComponent<Image>();
+            task.check.gameObject.SetActive(false);
             return task;
         }).ToArray();
 

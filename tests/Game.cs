@@ -43,6 +43,32 @@ public static class Game
         Program.Run(1);
     }
 
+    // Loads a level built by the example from this board (under the given name), then presses Play.
+    public static Match3SceneProp Play(Level level, bool play = true)
+    {
+        Scenes.Levels.Insert(0, level);
+        SceneManager.LoadSceneAsync(level.Name);
+        Program.Run(0.5f);
+        Scenes.Levels.Remove(level);
+        UnityEngine.Random.InitState(1);
+        if (play)
+        {
+            Program.Press("PlayBtn");
+        }
+        return Match3SceneProp.currentScene;
+    }
+
+    public static Match3SceneProp Play(params string[] layout) => Play(new Level { Name = "Level1", Layout = layout });
+
+    public static Match3FigureProp Figure(int x, int y) => Match3SceneProp.currentScene.board.GetFigure(x, y);
+
+    public static void Swap(int x1, int y1, int x2, int y2)
+    {
+        Program.Click(x1, y1);
+        Program.Click(x2, y2);
+        Program.Run(3);
+    }
+
     public static void Escape()
     {
         Program.Command(new[] { "key", "escape" });

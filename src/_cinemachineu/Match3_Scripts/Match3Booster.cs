@@ -24,7 +24,7 @@ public class Match3Booster
 
         if (maxTurns > turns)
         {
-            if (turns < count * maxTurns / maxCount)
+            if (turns < (maxCount - count) * maxTurns / maxCount)
                 return null;
         }
         else
