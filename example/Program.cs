@@ -180,22 +180,28 @@ public static class Program
                 var row = Enumerable.Range(0, scene.Width).Select(x => Cell(scene.board[x, y]));
                 text.AppendLine(string.Format("  {0,3} |{1}", y, string.Concat(row)));
             }
-            text.AppendLine("      +" + string.Concat(Enumerable.Range(0, scene.Width).Select(x => string.Format("{0,4}", x))));
+            text.AppendLine("      +" + string.Concat(Enumerable.Range(0, scene.Width).Select(x => string.Format("{0,6}", x))));
         }
         return text.ToString();
     }
 
+    // A figure's code, then ! when it is blocked, and M/m for mud of two/one lives or * for paint under it.
     private static string Cell(Match3BoardCellProp cell)
     {
         if (cell.Deleted)
         {
-            return "   #";
+            return "     #";
         }
         var figure = cell.GetFigure();
-        return string.Format("{0,4}", figure == null ? "." : Code(figure.name));
+        var waffer = cell.GetWaffer();
+        var code = (figure == null ? "." : Code(figure.name))
+            + (figure != null && figure.blockFigure != null ? "!" : string.Empty)
+            + (waffer == null ? string.Empty : waffer.IsPaint ? "*" : waffer.LiveCount > 1 ? "M" : "m");
+        return string.Format("{0,6}", code);
     }
 
-    // figure_3 -> 3, h_bomb_3 -> h3, v_bomb_3 -> v3, c_bomb_3 -> c3, cross_3 -> x3, r_bomb -> r.
+    // figure_3 -> 3, h_bomb_3 -> h3 (v, c alike), cross_3 -> x3, paint_3 -> p3, secret_3 -> s3, watch_3 -> w3,
+    // rocket_3_03 -> k3> (its direction), r_bomb -> r, nut -> n, grass -> g.
     private static string Code(string name)
     {
         var parts = name.Split('_');
@@ -203,12 +209,16 @@ public static class Program
         switch (parts[0])
         {
             case "figure": return colour;
-            case "h": return "h" + colour;
-            case "v": return "v" + colour;
-            case "c": return "c" + colour;
             case "cross": return "x" + colour;
-            case "r": return "r";
-            default: return name;
+            case "rocket": return "k" + parts[1] + "^>v<"[int.Parse(parts[2]) / 2];
+            case "h":
+            case "v":
+            case "c":
+            case "paint":
+            case "secret":
+            case "watch":
+                return parts[0].Substring(0, 1) + colour;
+            default: return name.Substring(0, 1);
         }
     }
 }

@@ -9,8 +9,10 @@ using Object = UnityEngine.Object;
 
 /// <summary>
 /// A level of the example: its board (rows from the top, a token a cell) and its settings.
-/// Tokens: 0-5 a figure of that colour, h/v/c/x and a colour a row bomb, column bomb, bomb or cross,
-/// r a rainbow, . an empty cell, # a deleted cell.
+/// Tokens: 0-5 a figure of that colour; h, v, c, x, p, s, w and a colour a row bomb, column bomb, bomb,
+/// cross, paint jar, secret figure or watch; k, a colour and a direction (01 up, 03 right, 05 down, 07 left)
+/// a rocket; r a rainbow; n a figure to bring down; g grass; . an empty cell; # a deleted cell.
+/// "+m" puts mud under the figure, "+b" blocks it.
 /// </summary>
 public class Level
 {
@@ -57,17 +59,63 @@ public static class Scenes
         {
             Name = "Level2",
             Turns = 2,
-            Stars = new[] { 500, 1000, 1500 },
+            Stars = new[] { 30, 60, 90 },
             Layout = new[]
             {
-                "# 1 2 3 4 0 #",
+                "# 1 2 3 0 0 #",
                 "2 3 4 0 1 2 3",
-                "4 0 1 2 3 4 0",
-                "1 2 3 4 0 1 2",
-                "3 4 0 2 2 3 1",
-                "0 2 2 3 4 0 1",
+                "4 0 2 2 3 4 0",
+                "2 2 3 1 1 4 2",
+                "3 1 1 0 1 3 4",
+                "0 1 2 3 4 1 1",
                 "# 3 4 0 1 2 #",
             },
+        },
+        new Level
+        {
+            Name = "Level3",
+            Rule = Match3SceneProp.RuleType.DeleteListFigure,
+            Turns = 25,
+            Stars = new[] { 100, 200, 300 },
+            Layout = new[] { "0 3 1 0 2 2", "2 4 2+m 3 4 3", "2 3 4 2+b 1 1", "1 0 4 4 1+m 2", "2 s3 0 4 3 0", "g 2 2 3 3 1" },
+            Setup = scene =>
+            {
+                scene.DeleteListFigureRule = new[] { Rule("figure_2", 6), Rule("mud_2", 0) };
+                scene.secretPrefabList = new List<Match3FigureProp> { Figure("c_bomb_1"), Figure("cross_3") };
+                scene.totalSecretDrop = 2;
+            },
+        },
+        new Level
+        {
+            Name = "Level4",
+            Rule = Match3SceneProp.RuleType.DownListFigure,
+            Turns = 25,
+            Stars = new[] { 100, 200, 300 },
+            Layout = new[] { "1 0 n 2 3 0", "2 1 2 1 0 4", "1 4 0 4 1 3", "k103 2 3 2 3 4", "3 2 4 2 1 3" },
+            Setup = scene => scene.DeleteListFigureRule = new[] { Rule("nut", 2) },
+        },
+        new Level
+        {
+            Name = "Level5",
+            Rule = Match3SceneProp.RuleType.PaintCells,
+            Turns = 30,
+            Stars = new[] { 100, 200, 300 },
+            Layout = new[] { "3 3 4 1 4", "1 0 4 0 4", "4 1 p1 3 2", "4 1 1 4 3", "3 4 3 3 4" },
+            Setup = scene =>
+            {
+                scene.paintJarID = 1;
+                scene.totalPaintJar = 4;
+            },
+        },
+        new Level
+        {
+            Name = "Level6",
+            Rule = Match3SceneProp.RuleType.CountDown,
+            Turns = 0,
+            Seconds = 90,
+            Stars = new[] { 100, 200, 300 },
+            Layout = new[] { "0 2 0 1 2 0", "2 3 4 3 4 1", "1 2 2 4 0 4", "4 0 2 w0 4 1", "4 2 0 3 4 0", "3 2 2 0 0 1" },
+            Setup = scene => scene.DeleteListFigureRule = new[] { Rule("figure_3", 6) },
         },
     };
 
@@ -259,6 +307,12 @@ public static class Scenes
         Set(scene, "animatorCreateComboFX", comboFX.AddComponent<Match3AnimatorCombo>());
         level.Setup?.Invoke(scene);
 
+        var particles = Root("Particles");
+        particles.AddComponent<ParticlesRenderChanger>();
+        var sparks = Make(particles, "Sparks");
+        sparks.AddComponent<ParticleSystem>();
+        sparks.AddComponent<ParticleSystemRenderer>();
+
         var sound = Root("LevelSound");
         sound.AddComponent<AudioSource>();
         var levelSound = sound.AddComponent<LevelSound>();
@@ -349,20 +403,70 @@ public static class Scenes
 
     private static void PlaceFigure(Match3BoardCellProp cell, string token)
     {
-        if (token == "." || token == "#")
+        var parts = token.Split('+');
+        if (parts.Contains("m"))
+        {
+            Place(cell, "mud_2");
+        }
+
+        var name = FigureName(parts[0]);
+        if (name == null)
         {
             return;
         }
 
-        var name = char.IsDigit(token[0]) ? "figure_" + token
-            : token == "r" ? "r_bomb"
-            : token[0] switch { 'h' => "h_bomb_", 'v' => "v_bomb_", 'c' => "c_bomb_", _ => "cross_" } + token.Substring(1);
+        var figure = Place(cell, name);
+        if (parts.Contains("b"))
+        {
+            var block = Object.Instantiate(Prefab("ice"));
+            block.name = "ice";
+            block.transform.SetParent(figure.transform);
+            block.transform.localPosition = Vector3.zero;
+            figure.blockFigure = block.GetComponent<Match3FigureProp>();
+        }
+    }
+
+    private static string FigureName(string token)
+    {
+        var colour = token.Substring(1);
+        switch (token[0])
+        {
+            case '.':
+            case '#':
+                return null;
+            case 'r': return "r_bomb";
+            case 'n': return "nut";
+            case 'g': return "grass";
+            case 'h': return "h_bomb_" + colour;
+            case 'v': return "v_bomb_" + colour;
+            case 'c': return "c_bomb_" + colour;
+            case 'x': return "cross_" + colour;
+            case 'p': return "paint_" + colour;
+            case 's': return "secret_" + colour;
+            case 'w': return "watch_" + colour;
+            case 'k': return "rocket_" + token[1] + "_" + token.Substring(2);
+            default: return "figure_" + token;
+        }
+    }
+
+    private static Match3FigureProp Place(Match3BoardCellProp cell, string name)
+    {
         var figureObject = Object.Instantiate(Prefab(name));
         figureObject.name = name;
         figureObject.transform.SetParent(cell.transform);
         figureObject.transform.localPosition = Vector3.zero;
-        figureObject.GetComponent<Match3FigureProp>().parentCell = cell;
+        var figure = figureObject.GetComponent<Match3FigureProp>();
+        figure.parentCell = cell;
+        if (figure.IsWaffer)
+        {
+            cell.wafferFigure = figure;
+        }
+        return figure;
     }
+
+    public static Match3FigureProp Figure(string name) => Prefab(name).GetComponent<Match3FigureProp>();
+
+    private static DeleteFigureCountRule Rule(string name, int count) => new DeleteFigureCountRule { Type = Figure(name), Count = count };
 
     public static GameObject Prefab(string name)
     {
@@ -382,6 +486,10 @@ public static class Scenes
         holder.SetActive(false);
         Object.DontDestroyOnLoad(holder);
 
+        var paintSecond = FigurePrefab("paint_waffer_b", -1, -1, Match3FigureProp.wafferTagStr);
+        var paintFirst = FigurePrefab("paint_waffer_a", -1, -1, Match3FigureProp.wafferTagStr);
+        paintFirst.GeneratorCreatedPrefab = paintSecond.gameObject;
+        paintFirst.IsCantDelete = paintSecond.IsCantDelete = true;
         var standart = new List<GameObject>();
         var super = new List<GameObject>();
         var special = new List<GameObject>();
@@ -392,8 +500,35 @@ public static class Scenes
             super.Add(FigurePrefab("v_bomb_" + id, id, 4).gameObject);
             super.Add(FigurePrefab("c_bomb_" + id, id, 5).gameObject);
             special.Add(FigurePrefab("cross_" + id, id, 0).gameObject);
+            special.Add(FigurePrefab("secret_" + id, id).gameObject);
+            special.Add(FigurePrefab("watch_" + id, id).gameObject);
+            var paint = FigurePrefab("paint_" + id, id);
+            paint.GeneratorCreatedPrefab = paintFirst.gameObject;
+            special.Add(paint.gameObject);
+            // a rocket turns a quarter after each turn
+            var rockets = new[] { "01", "03", "05", "07" }.Select(direction => FigurePrefab("rocket_" + id + "_" + direction, id, 0)).ToArray();
+            for (var i = 0; i < rockets.Length; i++)
+            {
+                rockets[i].GeneratorCreatedPrefab = rockets[(i + 1) % rockets.Length].gameObject;
+            }
+            special.AddRange(rockets.Select(rocket => rocket.gameObject));
         }
         super.Add(FigurePrefab("r_bomb", -1, 5).gameObject);
+
+        var nut = FigurePrefab("nut", -1);
+        nut.IsNeedDownToWin = true;
+        nut.IsCantDelete = true;
+        var grass = FigurePrefab("grass", -1);
+        grass.IsCanMove = false;
+        grass.IsGenerator = true;
+        grass.LiveCount = 1;
+        grass.GeneratorCreatedPrefab = grass.gameObject;
+        var mudLast = FigurePrefab("mud_1", -1, -1, Match3FigureProp.wafferTagStr);
+        mudLast.LiveCount = 1;
+        var mud = FigurePrefab("mud_2", -1, -1, Match3FigureProp.wafferTagStr);
+        mud.LiveCount = 2;
+        mud.GeneratorCreatedPrefab = mudLast.gameObject;
+        FigurePrefab("ice", -1, -1, Match3FigureProp.blockTagStr);
 
         var collectionObject = Make(holder, "Match3FigureCollection");
         var collection = collectionObject.AddComponent<Match3FigureCollection>();
@@ -409,19 +544,24 @@ public static class Scenes
     }
 
     // A figure's prefab: the colour, a collider for clicks, an animator with the figure's parameters, a sprite.
-    private static Match3FigureProp FigurePrefab(string name, int id, int countCreate = -1)
+    // A bomb explodes when deleted (countCreate: the combination that makes it); waffers and blocks stay put.
+    private static Match3FigureProp FigurePrefab(string name, int id, int countCreate = -1, string tag = "Untagged")
     {
         var figureObject = Make(holder, name);
+        figureObject.tag = tag;
         var figure = figureObject.AddComponent<Match3FigureProp>();
         figure.ID = id;
-        figure.IsCanMove = true;
+        figure.IsCanMove = tag == "Untagged";
         figure.IsBoomWhenDelete = countCreate >= 0;
         figure.CountCreate = Math.Max(countCreate, 0);
-        figureObject.AddComponent<BoxCollider>();
+        if (figure.IsCanMove)
+        {
+            figureObject.AddComponent<BoxCollider>();
+        }
         figureObject.AddComponent<Animator>().parameters = Parameters(FigureParameters);
         var sprite = Make(figureObject, "sprite").AddComponent<SpriteRenderer>();
         sprite.sprite = Blank(name);
-        sprite.sortingLayerName = Match3FigureProp.contentSortLayerStr;
+        sprite.sortingLayerName = tag == Match3FigureProp.blockTagStr ? Match3FigureProp.blockSortLayerStr : Match3FigureProp.contentSortLayerStr;
         prefabs[name] = figureObject;
         return figure;
     }

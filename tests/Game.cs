@@ -47,9 +47,15 @@ public static class Game
     public static Match3SceneProp Play(Level level, bool play = true)
     {
         Scenes.Levels.Insert(0, level);
-        SceneManager.LoadSceneAsync(level.Name);
-        Program.Run(0.5f);
-        Scenes.Levels.Remove(level);
+        try
+        {
+            SceneManager.LoadSceneAsync(level.Name);
+            Program.Run(0.5f);
+        }
+        finally
+        {
+            Scenes.Levels.Remove(level);
+        }
         UnityEngine.Random.InitState(1);
         if (play)
         {

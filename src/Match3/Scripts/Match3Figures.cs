@@ -234,6 +234,7 @@ public class Match3FigureProp : MonoBehaviour
                 if (isDestroyAfterMove)
                 {
                     Destroy(this.gameObject);
+                    Match3SceneProp.currentScene.AfterFigureDown(this); // полет ракеты мог быть последним движением на доске
                     return;
                 }
             }
