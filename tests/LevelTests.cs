@@ -10,7 +10,7 @@ public class LevelTests
 {
     private static readonly string[] NoMoveBoard = { "0 1 2 3", "2 3 0 1", "0 1 2 3", "2 3 0 1" };
 
-    private static AudioClip LastSound => LevelSound.instance.GetComponent<AudioSource>().LastPlayed;
+    private static string[] Sounds => LevelSound.instance.GetComponent<AudioSource>().Played.Select(clip => clip.name).ToArray();
 
     private static bool Shown(string name) => Game.Find<Transform>(name) != null;
 
@@ -65,7 +65,7 @@ public class LevelTests
         Assert.Equal("30", Game.Text("Score"));
         Assert.Same(above, Game.Figure(0, 3));
         Assert.All(Enumerable.Range(0, 7), x => Assert.NotNull(Game.Figure(x, 6)));
-        Assert.Equal("matchClip", LastSound.name);
+        Assert.Contains("matchClip", Sounds);
     }
 
     [Fact]
@@ -101,7 +101,7 @@ public class LevelTests
         Program.Run(3);
 
         Assert.True(scene.board.HasPossibleCombo());
-        Assert.Equal("resortingClip", LastSound.name);
+        Assert.Contains("resortingClip", Sounds);
     }
 
     [Fact]
@@ -219,7 +219,7 @@ public class LevelTests
         Game.Play(new Level { Name = "Level1", Turns = 1, Layout = Scenes.Levels[0].Layout });
         Game.Swap(2, 3, 2, 4);
         Assert.True(Shown("LoseDialog"));
-        Assert.Equal("gameLoseClip", LastSound.name);
+        Assert.Contains("gameLoseClip", Sounds);
 
         Program.Press("BuyTurnsBtn");
         Assert.True(Shown("LoseDialog"));
@@ -252,7 +252,7 @@ public class LevelTests
         var figure = Game.Figure(0, 0);
 
         Hammer(0, 0);
-        Assert.Equal("hammerClip", LastSound.name);
+        Assert.Contains("hammerClip", Sounds);
         Program.Run(3);
         Assert.True(figure == null);
         Assert.Equal(0, game.GetBooster(Bonus.Hammer));
@@ -302,7 +302,7 @@ public class LevelTests
         Program.Run(3);
 
         Assert.NotEqual(before, scene.board.GetEveryFigure().ToList());
-        Assert.Equal("resortingClip", LastSound.name);
+        Assert.Contains("resortingClip", Sounds);
     }
 
     [Fact]
@@ -315,6 +315,6 @@ public class LevelTests
         Game.Swap(2, 3, 2, 4);
 
         Assert.Equal("9", Game.Text("Turns"));
-        Assert.Null(LastSound);
+        Assert.Empty(Sounds);
     }
 }

@@ -136,18 +136,18 @@ namespace UnityEngine
 
         public bool isPlaying { get; private set; }
 
-        // Host side: the last clip that was played, on its own or once.
-        public AudioClip LastPlayed { get; private set; }
+        // Host side: every clip played, on its own or once, in order.
+        public readonly List<AudioClip> Played = new List<AudioClip>();
 
         public void Play()
         {
             isPlaying = true;
-            LastPlayed = clip;
+            Played.Add(clip);
         }
 
         public void Stop() => isPlaying = false;
 
-        public void PlayOneShot(AudioClip oneShot) => LastPlayed = oneShot;
+        public void PlayOneShot(AudioClip oneShot) => Played.Add(oneShot);
     }
 
     // Editor drawing: nothing to draw here.
