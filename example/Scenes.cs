@@ -256,7 +256,7 @@ public static class Scenes
         controller.StarText = Label(shop, "Coins", string.Empty);
     }
 
-    public static void BuildLevel(Level level)
+    private static void BuildLevel(Level level)
     {
         var height = level.Layout.Length;
         var width = level.Layout[0].Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
@@ -468,7 +468,7 @@ public static class Scenes
 
     private static DeleteFigureCountRule Rule(string name, int count) => new DeleteFigureCountRule { Type = Figure(name), Count = count };
 
-    public static GameObject Prefab(string name)
+    private static GameObject Prefab(string name)
     {
         if (!holder)
         {

@@ -18,7 +18,7 @@ public class LevelTests
     {
         Name = name,
         Layout = layout,
-        Setup = scene => scene.dropPrefabList = new List<Match3FigureProp> { Scenes.Prefab("figure_" + colour).GetComponent<Match3FigureProp>() },
+        Setup = scene => scene.dropPrefabList = new List<Match3FigureProp> { Scenes.Figure("figure_" + colour) },
     };
 
     private static void Hammer(int x, int y)

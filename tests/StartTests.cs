@@ -1,5 +1,4 @@
 using System.Linq;
-using Assets.SimpleLocalization;
 using UnityEngine;
 using UnityEngine.Purchasing;
 using UnityEngine.UI;
@@ -142,7 +141,6 @@ public class StartTests
         var game = Game.Start();
         Game.Click("Chest");
         Assert.Equal("0", Game.Text("Coins"));
-        Assert.Equal(LocalizationManager.Localize("Iap.Welcome"), Game.Text("SheepText"));
 
         Game.Click(IAPPurchaser.MinPurchase);
         Assert.Equal("Горстка монет: 10 шт. Нажми ещё раз, чтобы купить.", Game.Text("SheepText"));
@@ -193,9 +191,13 @@ public class StartTests
     }
 
     [Fact]
-    public void TextsComeFromTheTableAndAMissingKeyIsShownAsWritten()
+    public void TextsComeFromTheTableAndACatLineMissingThereIsShownAsWritten()
     {
-        Assert.Equal("Покупка не удалась.", LocalizationManager.Localize("Iap.Fail"));
-        Assert.Equal("Мяу! Привет умнице справа =^_^=", LocalizationManager.Localize("Мяу! Привет умнице справа =^_^="));
+        Game.Start();
+        Assert.Equal("Доброе утро! Нажми на карту, чтобы играть!", Game.Text("CatText"));
+
+        Game.Click("Chest");
+
+        Assert.Equal("Добро пожаловать в лавку! Выбери монетки.", Game.Text("SheepText"));
     }
 }

@@ -43,7 +43,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         public string sortingLayerName = "Default";
     }
 
@@ -144,8 +143,6 @@ namespace UnityEngine
             isPlaying = true;
             Played.Add(clip);
         }
-
-        public void Stop() => isPlaying = false;
 
         public void PlayOneShot(AudioClip oneShot) => Played.Add(oneShot);
     }

@@ -56,7 +56,7 @@ namespace UnityEngine
         public static void SetKey(KeyCode key, bool pressed) => Input.SetKey(key, pressed);
 
         // Every object alive, depth first from the roots.
-        public static IEnumerable<GameObject> Objects() => roots.ToList().SelectMany(Tree);
+        private static IEnumerable<GameObject> Objects() => roots.ToList().SelectMany(Tree);
 
         internal static IEnumerable<GameObject> ActiveObjects() => Objects().Where(gameObject => gameObject.activeInHierarchy);
 
@@ -229,32 +229,24 @@ namespace UnityEngine
             }
         }
 
+        // The scripts destroy whole objects: OnDisable and OnDestroy, then the tree leaves its parent.
         private static void DestroyNow(Object target)
         {
-            if (!target)
+            if (!(target is GameObject gameObject) || !gameObject)
             {
                 return;
             }
-            if (target is GameObject gameObject)
+            var tree = Tree(gameObject).ToList();
+            Farewell(tree);
+            if (gameObject.transform.parent == null)
             {
-                var tree = Tree(gameObject).ToList();
-                Farewell(tree);
-                if (gameObject.transform.parent == null)
-                {
-                    roots.Remove(gameObject);
-                }
-                else
-                {
-                    gameObject.transform.parent.children.Remove(gameObject.transform);
-                }
-                MarkDestroyed(tree);
+                roots.Remove(gameObject);
             }
             else
             {
-                var component = (Component)target;
-                component.destroyed = true;
-                component.gameObject.components.Remove(component);
+                gameObject.transform.parent.children.Remove(gameObject.transform);
             }
+            MarkDestroyed(tree);
         }
 
         // A scene's objects go at once: all are dead before any hears of it.

@@ -10,7 +10,6 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None,
         Escape,
     }
 
@@ -18,7 +17,6 @@ namespace UnityEngine
     {
         Began,
         Moved,
-        Stationary,
         Ended,
         Canceled,
     }
@@ -81,7 +79,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float time => (float)Player.time;
     }
 
     public static class Debug
