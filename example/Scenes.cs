@@ -98,13 +98,13 @@ public static class Scenes
         {
             Name = "Level5",
             Rule = Match3SceneProp.RuleType.PaintCells,
-            Turns = 30,
+            Turns = 40,
             Stars = new[] { 100, 200, 300 },
             Layout = new[] { "3 3 4 1 4", "1 0 4 0 4", "4 1 p1 3 2", "4 1 1 4 3", "3 4 3 3 4" },
             Setup = scene =>
             {
                 scene.paintJarID = 1;
-                scene.totalPaintJar = 4;
+                scene.totalPaintJar = 6;
             },
         },
         new Level
