@@ -131,11 +131,7 @@ namespace UnityEngine
             }
             try
             {
-                var result = method.Invoke(behaviour, null);
-                if (result is IEnumerator routine)
-                {
-                    StartCoroutine(behaviour, routine);
-                }
+                method.Invoke(behaviour, null);
             }
             catch (TargetInvocationException e)
             {
