@@ -75,6 +75,13 @@ public static class Game
         Program.Run(3);
     }
 
+    public static string[] Achievements()
+    {
+        string[] ids = null;
+        Social.LoadAchievements(list => ids = list.Select(item => item.id).ToArray());
+        return ids;
+    }
+
     public static void Escape()
     {
         Program.Command(new[] { "key", "escape" });

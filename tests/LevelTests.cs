@@ -210,6 +210,7 @@ public class LevelTests
         Assert.Equal(3, game.LoadStar("Level1"));
         Assert.True(game.LoadScore("Level1") > 30);
         Assert.Equal(1, game.CompleteCount);
+        Assert.Contains("achievement_first_level", Game.Achievements());
     }
 
     [Fact]

@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using Xunit;
 using Bonus = GameController.BonusType;
 using Object = UnityEngine.Object;
-using RuleType = Match3SceneProp.RuleType;
 
 public class RuleTests
 {

@@ -1,4 +1,3 @@
-using System.Linq;
 using UnityEngine;
 using UnityEngine.Purchasing;
 using UnityEngine.UI;
@@ -7,13 +6,6 @@ using Object = UnityEngine.Object;
 
 public class StartTests
 {
-    private static string[] Achievements()
-    {
-        string[] ids = null;
-        Social.LoadAchievements(list => ids = list.Select(item => item.id).ToArray());
-        return ids;
-    }
-
     [Fact]
     public void BootMakesANewSaveAndOpensTheRoom()
     {
@@ -107,7 +99,7 @@ public class StartTests
         Assert.Equal(4.4f, Camera.main.transform.position.y, 3);
         Assert.Equal("three stars", Game.Find<SpriteRenderer>("Level1").sprite.name);
         Assert.Equal("open", Game.Find<SpriteRenderer>("Level2").sprite.name);
-        Assert.Contains("achievement_sky_map", Achievements());
+        Assert.Contains("achievement_sky_map", Game.Achievements());
         Assert.Equal("music1", MusicController.Instance.GetComponent<AudioSource>().clip.name);
 
         Program.Drag(0, 5, 0, 4);
@@ -164,7 +156,7 @@ public class StartTests
         Assert.Equal(50, game.TotalHard);
         Assert.Equal("50", Game.Text("Coins"));
         Assert.Equal("Покупка прошла! Монетки твои.", Game.Text("SheepText"));
-        Assert.Contains("achievement_coin_purchase", Achievements());
+        Assert.Contains("achievement_coin_purchase", Game.Achievements());
 
         Game.Click("ShopSheep");
         Assert.Equal("RoomScene", Game.Scene);
