@@ -75,6 +75,15 @@ public static class Game
         Program.Run(3);
     }
 
+    // The hammer booster, bought with a coin, on the figure at that point.
+    public static void Hammer(int x, int y)
+    {
+        GameController.Instance.BuyHard(1);
+        GameController.Instance.BuyBooster(GameController.BonusType.Hammer);
+        Program.Press("Hammer");
+        Program.Click(x, y);
+    }
+
     public static string[] Achievements()
     {
         string[] ids = null;

@@ -21,14 +21,6 @@ public class LevelTests
         Setup = scene => scene.dropPrefabList = new List<Match3FigureProp> { Scenes.Figure("figure_" + colour) },
     };
 
-    private static void Hammer(int x, int y)
-    {
-        GameController.Instance.BuyHard(1);
-        GameController.Instance.BuyBooster(Bonus.Hammer);
-        Program.Press("Hammer");
-        Program.Click(x, y);
-    }
-
     [Fact]
     public void IntroShowsTheLevelAndHandsTheChosenBoosterToThePlay()
     {
@@ -97,7 +89,7 @@ public class LevelTests
         var scene = Game.Play(DropsOnly("Level1", 5, NoMoveBoard));
         Assert.False(scene.board.HasPossibleCombo());
 
-        Hammer(0, 3);
+        Game.Hammer(0, 3);
         Program.Run(3);
 
         Assert.True(scene.board.HasPossibleCombo());
@@ -110,7 +102,7 @@ public class LevelTests
         Game.Start();
         Game.Play(DropsOnly("Level1", 5, "0 1", "2 3"));
 
-        Hammer(0, 1);
+        Game.Hammer(0, 1);
         Program.Run(3);
 
         Assert.True(Shown("LoseDialog"));
@@ -252,7 +244,7 @@ public class LevelTests
         var scene = Game.Play(Scenes.Levels[0]);
         var figure = Game.Figure(0, 0);
 
-        Hammer(0, 0);
+        Game.Hammer(0, 0);
         Assert.Contains("hammerClip", Sounds);
         Program.Run(3);
         Assert.True(figure == null);

@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using Bonus = GameController.BonusType;
 using Object = UnityEngine.Object;
 
 public class RuleTests
@@ -25,15 +24,6 @@ public class RuleTests
 
     private static Action<Match3SceneProp> Delete(string figure, int count) =>
         scene => scene.DeleteListFigureRule = new[] { new DeleteFigureCountRule { Type = Scenes.Figure(figure), Count = count } };
-
-    private static void Hammer(int x, int y)
-    {
-        GameController.Instance.BuyHard(1);
-        GameController.Instance.BuyBooster(Bonus.Hammer);
-        Program.Press("Hammer");
-        Program.Click(x, y);
-        Program.Run(3);
-    }
 
     private static void Won(GameController game, int levels)
     {
@@ -144,11 +134,13 @@ public class RuleTests
         var scene = Play(2, new[] { "3 4 2 3 4", "2 3 4 2 3", "4 2 3+m 4 2", "3 4 2 3 4", "2 3 4 2 3" }, Delete("mud_2", 0));
         Assert.Equal("2", Game.Text("Task1Count"));
 
-        Hammer(2, 2);
+        Game.Hammer(2, 2);
+        Program.Run(3);
         Assert.Equal("mud_1", scene.board[2, 2].wafferFigure.name);
         Assert.Equal("1", Game.Text("Task1Count"));
 
-        Hammer(2, 2);
+        Game.Hammer(2, 2);
+        Program.Run(3);
         Assert.Null(scene.board[2, 2].wafferFigure);
         Assert.Equal(0, scene.mudWafferNeed);
     }
@@ -158,10 +150,12 @@ public class RuleTests
     {
         Game.Start();
         var scene = Play(2, new[] { "3 4 2 3 4", "2 3 4 2 3", "4 2 1 4 2", "1 1 0 3 4", "g 3 4 2 3" }, Delete("figure_1", 10), 10);
-        Hammer(4, 4);
+        Game.Hammer(4, 4);
+        Program.Run(3);
         Assert.Single(scene.board.GetEveryFigure(), figure => figure.IsGrass);
 
-        Hammer(4, 4);
+        Game.Hammer(4, 4);
+        Program.Run(3);
 
         Assert.Equal(2, scene.board.GetEveryFigure().Count(figure => figure.IsGrass));
     }
