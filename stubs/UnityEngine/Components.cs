@@ -69,15 +69,11 @@ namespace UnityEngine
     {
     }
 
+    // The scripts only hand a texture on to Sprite.Create; its pixels are never read.
     public class Texture2D : Object
     {
-        public readonly int width;
-        public readonly int height;
-
         public Texture2D(int width, int height)
         {
-            this.width = width;
-            this.height = height;
         }
     }
 
@@ -115,11 +111,12 @@ namespace UnityEngine
         public void Play(string stateName, int layer = -1) => PlayedState = stateName;
     }
 
+    // Nothing plays here: the clip is only stopped.
     public class Animation : Behaviour
     {
-        public bool isPlaying = true;
-
-        public void Stop() => isPlaying = false;
+        public void Stop()
+        {
+        }
     }
 
     public class AudioClip : Object
