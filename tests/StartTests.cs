@@ -149,6 +149,7 @@ public class StartTests
     {
         var game = Game.Start();
         Game.Click("Chest");
+        Program.Press("SheepChat");
 
         UnityPurchasing.PayNextPurchase();
         Game.Click("coin_base");

@@ -104,6 +104,7 @@ public class IAPController : MonoBehaviour
                 return;
             }
 
+            SheepChat.gameObject.SetActive(true);
             if (_lasItem != iapItem)
             {
                 _lasItem = iapItem;
