@@ -466,7 +466,7 @@ public static class Scenes
 
     public static Match3FigureProp Figure(string name) => Prefab(name).GetComponent<Match3FigureProp>();
 
-    private static DeleteFigureCountRule Rule(string name, int count) => new DeleteFigureCountRule { Type = Figure(name), Count = count };
+    public static DeleteFigureCountRule Rule(string name, int count) => new DeleteFigureCountRule { Type = Figure(name), Count = count };
 
     private static GameObject Prefab(string name)
     {

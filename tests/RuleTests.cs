@@ -23,7 +23,7 @@ public class RuleTests
         });
 
     private static Action<Match3SceneProp> Delete(string figure, int count) =>
-        scene => scene.DeleteListFigureRule = new[] { new DeleteFigureCountRule { Type = Scenes.Figure(figure), Count = count } };
+        scene => scene.DeleteListFigureRule = new[] { Scenes.Rule(figure, count) };
 
     private static void Won(GameController game, int levels)
     {
