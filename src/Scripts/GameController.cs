@@ -38,9 +38,11 @@ public class GameController : MonoBehaviour
         public struct BonusSave
         {
             public BonusType bonus;
-            public DateTime time;
+            public long timeTicks;
+            public DateTime time { get { return new DateTime(timeTicks); } set { timeTicks = value.Ticks; } }
         }
-        public DateTime FirstLogin;
+        public long FirstLoginTicks;
+        public DateTime FirstLogin { get { return new DateTime(FirstLoginTicks); } set { FirstLoginTicks = value.Ticks; } }
         public List<int> ProgressList;
         public List<int> ScoreList;
         public List<string> ShopList;

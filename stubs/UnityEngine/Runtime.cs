@@ -4,7 +4,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 
 namespace UnityEngine
 {
@@ -122,10 +125,22 @@ namespace UnityEngine
         }
     }
 
-    // Unity's JsonUtility writes and reads public fields; System.Text.Json does the work.
+    // Unity's JsonUtility writes and reads public fields, and no DateTime; System.Text.Json does the work.
     public static class JsonUtility
     {
-        private static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true };
+        private static readonly JsonSerializerOptions options = new JsonSerializerOptions
+        {
+            IncludeFields = true,
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { FieldsOnly } },
+        };
+
+        private static void FieldsOnly(JsonTypeInfo info)
+        {
+            foreach (var property in info.Properties.Where(p => !(p.AttributeProvider is FieldInfo field) || field.FieldType == typeof(DateTime)).ToList())
+            {
+                info.Properties.Remove(property);
+            }
+        }
 
         public static string ToJson(object obj) => JsonSerializer.Serialize(obj, obj.GetType(), options);
 
