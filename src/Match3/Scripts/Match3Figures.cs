@@ -809,8 +809,11 @@ public class Match3FigureProp : MonoBehaviour
             {   
                 // create
                 Match3FigureProp createFigureProp = CreateFigure(parentCell, prefubAfterDestroy.gameObject);
-                createFigureProp.isCreateColorCombo = this.isCreateColorCombo;
-                createFigureProp.needCheckCombo = !IsFixed;
+                if (createFigureProp != null)
+                {
+                    createFigureProp.isCreateColorCombo = this.isCreateColorCombo;
+                    createFigureProp.needCheckCombo = !IsFixed;
+                }
                 prefubAfterDestroy = null;
             }
             if (Match3SceneProp.currentScene != null)
