@@ -168,7 +168,7 @@ public class Match3FigureCollection : MonoBehaviour
             if (figure.name == createdPrefab.name)
                 return createdPrefab;
 
-            for (var chainPrefab = createdPrefab.GeneratorCreatedPrefab.GetComponent<Match3FigureProp>(); null != chainPrefab && figure.GeneratorCreatedPrefab.name != chainPrefab.name; chainPrefab = chainPrefab.GeneratorCreatedPrefab.GetComponent<Match3FigureProp>())
+            for (var chainPrefab = null != createdPrefab.GeneratorCreatedPrefab ? createdPrefab.GeneratorCreatedPrefab.GetComponent<Match3FigureProp>() : null; null != chainPrefab && figure.GeneratorCreatedPrefab.name != chainPrefab.name; chainPrefab = null != chainPrefab.GeneratorCreatedPrefab ? chainPrefab.GeneratorCreatedPrefab.GetComponent<Match3FigureProp>() : null)
             {
                 if (figure.name == chainPrefab.name)
                     return chainPrefab;
