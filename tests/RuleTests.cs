@@ -111,6 +111,21 @@ public class RuleTests
     }
 
     [Fact]
+    public void APaintJarOfOneLayerPaintsWithThatLayer()
+    {
+        Game.Start();
+        var scene = Play(4, new[] { "3 4 2 3 4", "2 3 4 2 3", "4 2 3 1 2", "3 1 p1 0 4", "2 3 4 2 3" }, scene =>
+        {
+            scene.paintJarID = 1;
+            Scenes.Figure("paint_waffer_a").GeneratorCreatedPrefab = null;
+        });
+
+        Game.Swap(3, 2, 3, 1);
+
+        Assert.Equal("paint_waffer_a", scene.board[1, 0].wafferFigure.name);
+    }
+
+    [Fact]
     public void TheTimerLosesAndAWatchAddsTime()
     {
         Game.Start();

@@ -2137,13 +2137,13 @@ public class Match3SceneProp : MonoBehaviour
         {
             return;
         }
-        Match3FigureProp searchPrefab = paintFigure.GeneratorCreatedPrefab.GetComponent<Match3FigureProp>();
+        Match3FigureProp searchPrefab = paintFigure.GeneratorCreatedPrefab != null ? paintFigure.GeneratorCreatedPrefab.GetComponent<Match3FigureProp>() : null;
         if (searchPrefab == null)
         {
             return;
         }
 
-        Match3FigureProp paintPrefab = searchPrefab.GeneratorCreatedPrefab.GetComponent<Match3FigureProp>();
+        Match3FigureProp paintPrefab = searchPrefab.GeneratorCreatedPrefab != null ? searchPrefab.GeneratorCreatedPrefab.GetComponent<Match3FigureProp>() : null;
         if (paintPrefab == null)
         {
             paintPrefab = searchPrefab;
