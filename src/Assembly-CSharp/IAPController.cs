@@ -151,6 +151,7 @@ public class IAPController : MonoBehaviour
 
     private void OnFail(string productId)
     {
+        _isPurchased = false;
         SheepChat.GetComponentInChildren<Text>().text = LocalizationManager.Localize("Iap.Fail");
     }
 
