@@ -53,6 +53,7 @@ public class BonusDialogController : MonoBehaviour
     public void OnOpen(BonusButtonController booster)
     {
         CurrentBooster = booster;
+        AdsBoostBtn.gameObject.SetActive(Game.RewardAds.IsReady);
         DailyBoostImage.sprite = BoostList[(int)booster.index];
         AdsBoostImage.sprite = BoostList[(int)booster.index];
         MessageText.text = Game.GetNextTime(CurrentBooster.index);
