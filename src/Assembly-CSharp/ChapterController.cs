@@ -41,6 +41,11 @@ public class ChapterController : MonoBehaviour
 
     void Start()
     {
+        if (Game == null)
+        {
+            return;
+        }
+
         ShiftToNextLevel();
     }
 
