@@ -39,7 +39,7 @@ public class Match3Booster
 
         var buster = GetBoosterByColor(prefabFigure.ID);
         Debug.Log(string.Format("DropBuster {0}->{1}", prefab, prefabFigure));
-        return buster.gameObject;
+        return buster == null ? null : buster.gameObject;
     }
 
     Match3FigureProp GetBoosterByColor(int colorID)
