@@ -359,9 +359,9 @@ public class Match3SceneProp : MonoBehaviour
             return;
         }
 
-        int deltaMs = (int)(Time.deltaTime * 1000);
+        long deltaTicks = (long)(Time.deltaTime * (double)TimeSpan.TicksPerSecond);
         int oldSeconds = (int)gameTime.TotalSeconds;
-        gameTime = gameTime.Add(new TimeSpan(0, 0, 0, 0, deltaMs));
+        gameTime = gameTime.Add(new TimeSpan(deltaTicks));
         int curSeconds = (int)gameTime.TotalSeconds;
         if(OnTimer !=null && oldSeconds< curSeconds)
         {
