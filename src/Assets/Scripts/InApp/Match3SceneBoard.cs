@@ -718,7 +718,7 @@ public class Match3SceneBoard
         var f = this.GetFigure(centerCell.X, centerCell.Y);
         if (f != null)
             yield return f;
-        for (var i = 1; i < height; i++)
+        for (var i = 1; i < width; i++)
         {
             f = this.GetFigure(centerCell.X + i, centerCell.Y);
             if (f != null)
@@ -739,7 +739,7 @@ public class Match3SceneBoard
         for (var dy = -1; dy <= 1; dy++)
         {
             f = this.GetFigure(centerCell.X, centerCell.Y + dy);
-            if (f != null)
+            if (f != null && dy != 0)
                 yield return f;
             for (var i = 1; i < width; i++)
             {
@@ -813,7 +813,7 @@ public class Match3SceneBoard
         for (var dx = -1; dx <= 1; dx++)
         {
             f = this.GetFigure(centerCell.X + dx, centerCell.Y);
-            if (f != null)
+            if (f != null && dx != 0)
                 yield return f;
             for (var i = 1; i < height; i++)
             {
