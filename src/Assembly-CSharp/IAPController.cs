@@ -113,8 +113,8 @@ public class IAPController : MonoBehaviour
             }
             else if (!_isPurchased)
             {
-                GameController.Instance.Purchase.Buy(iapItem.iapGoogleKey);
                 _isPurchased = true;
+                GameController.Instance.Purchase.Buy(iapItem.iapGoogleKey);
             }
 
             return;
