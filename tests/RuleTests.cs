@@ -9,6 +9,7 @@ using Object = UnityEngine.Object;
 public class RuleTests
 {
     private static readonly string[] ThreeOnes = { "3 4 2 3 4", "2 3 4 2 3", "4 2 1 4 2", "1 1 0 3 4", "2 3 4 2 3" };
+    private static readonly string[] PaintJar = { "3 4 2 3 4", "2 3 4 2 3", "4 2 3 1 2", "3 1 p1 0 4", "2 3 4 2 3" };
 
     // A level of the example's rule type (its name and settings) on a board of the test's.
     private static Match3SceneProp Play(int level, string[] layout, Action<Match3SceneProp> setup = null, int turns = 2, int seconds = 0) =>
@@ -100,7 +101,7 @@ public class RuleTests
     public void AMatchedPaintJarPaintsTheCellsAroundIt()
     {
         Game.Start();
-        var scene = Play(4, new[] { "3 4 2 3 4", "2 3 4 2 3", "4 2 3 1 2", "3 1 p1 0 4", "2 3 4 2 3" }, scene => scene.paintJarID = 1);
+        var scene = Play(4, PaintJar, scene => scene.paintJarID = 1);
         Assert.Equal("25", Game.Text("Task1Count"));
 
         Game.Swap(3, 2, 3, 1);
@@ -114,7 +115,7 @@ public class RuleTests
     public void APaintJarOfOneLayerPaintsWithThatLayer()
     {
         Game.Start();
-        var scene = Play(4, new[] { "3 4 2 3 4", "2 3 4 2 3", "4 2 3 1 2", "3 1 p1 0 4", "2 3 4 2 3" }, scene =>
+        var scene = Play(4, PaintJar, scene =>
         {
             scene.paintJarID = 1;
             Scenes.Figure("paint_waffer_a").GeneratorCreatedPrefab = null;

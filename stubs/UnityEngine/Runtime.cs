@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
 
@@ -131,12 +130,12 @@ namespace UnityEngine
         private static readonly JsonSerializerOptions options = new JsonSerializerOptions
         {
             IncludeFields = true,
-            TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { FieldsOnly } },
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { WithoutDateTime } },
         };
 
-        private static void FieldsOnly(JsonTypeInfo info)
+        private static void WithoutDateTime(JsonTypeInfo info)
         {
-            foreach (var property in info.Properties.Where(p => !(p.AttributeProvider is FieldInfo field) || field.FieldType == typeof(DateTime)).ToList())
+            foreach (var property in info.Properties.Where(p => p.PropertyType == typeof(DateTime)).ToList())
             {
                 info.Properties.Remove(property);
             }
