@@ -126,8 +126,7 @@ public class ChapterController : MonoBehaviour
             }
 
 
-            var randomPrank = hit.transform.name == "House";
-            if (randomPrank)
+            if (hit.transform.name == "House")
             {
                 IsSceneLoading = true;
                 RoomController.LoadRoomScene();
@@ -191,7 +190,6 @@ public class ChapterController : MonoBehaviour
     private LevelIconController GetNextLevel()
     {
         var levelIconList = gameObject.GetComponentsInChildren<LevelIconController>();
-        var i = levelIconList.FirstOrDefault(levelIcon => Game.CompleteCount == levelIcon.LevelIndex);
-        return i;
+        return levelIconList.FirstOrDefault(levelIcon => Game.CompleteCount == levelIcon.LevelIndex);
     }
 }

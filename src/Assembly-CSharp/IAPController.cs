@@ -91,8 +91,7 @@ public class IAPController : MonoBehaviour
                 continue;
             }
 
-            var buttonTg = boxCollider.gameObject.name == "ShopSheep";
-            if (buttonTg)
+            if (boxCollider.gameObject.name == "ShopSheep")
             {
                 BackToRoomScene();
                 return;

@@ -6,10 +6,10 @@ public class ColorCollection
     public ColorCollection(Match3SceneBoard board)
     {
         // Rainbow color will be last index
-        int colorvar = Match3FigureCollection.allFigureList.StandartFigureObject.Length + 1;
+        int colorCount = Match3FigureCollection.allFigureList.StandartFigureObject.Length + 1;
 
-        colorList = new List<Match3FigureProp>[colorvar];
-        for (int i = 0; i < colorvar; i++)
+        colorList = new List<Match3FigureProp>[colorCount];
+        for (int i = 0; i < colorCount; i++)
         {
             colorList[i] = new List<Match3FigureProp>(board.height * board.width);
         }
@@ -52,9 +52,9 @@ public class ColorCollection
     {
         bool firstFind = first != null;
 
-        foreach (List<Match3FigureProp> colDub in colorList)
+        foreach (List<Match3FigureProp> col in colorList)
         {
-            foreach (Match3FigureProp cell in colDub)
+            foreach (Match3FigureProp cell in col)
             {
                 if (firstFind)
                 {

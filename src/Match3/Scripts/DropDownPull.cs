@@ -19,10 +19,10 @@ public class DropDownPull
             return null;
         
         RespawnItem item = null;
-        foreach (var match3RespawnFigureProp in respawnList)
-            if (match3RespawnFigureProp.column == column)
+        foreach (var respawnItem in respawnList)
+            if (respawnItem.column == column)
             {
-                item = match3RespawnFigureProp;
+                item = respawnItem;
                 break;
             }
         if (item == null)

@@ -210,7 +210,7 @@ public class Match3FigureProp : MonoBehaviour
 
         if (IsFixed)
         {
-            ShopTopImage();
+            ShowTopImage();
             return; // block figure can't move
         }
 
@@ -559,8 +559,7 @@ public class Match3FigureProp : MonoBehaviour
 
     static private void HideHintOnBoard()
     {
-        var greenFigures = Match3SceneProp.currentScene.board.GetEveryFigure();
-        foreach (var figure in greenFigures)
+        foreach (var figure in Match3SceneProp.currentScene.board.GetEveryFigure())
             figure.animator.SetBool(hintAnimatorVariable, false);
     }
 
@@ -617,12 +616,12 @@ public class Match3FigureProp : MonoBehaviour
         }
     }
 
-    private Vector3 GetRocketDestination2()
+    private Vector3 GetRocketDestination()
     {
         return Match3SceneProp.currentScene.GetOutOfBoard(parentCell, RocketDirection * moveAcceleration );
     }
 
-	private void ShopTopImage()
+	private void ShowTopImage()
 	{
 		if (Match3SceneProp.currentScene == null)
 			return;
@@ -721,7 +720,7 @@ public class Match3FigureProp : MonoBehaviour
         if (IsRocket)
         {
             animator.SetBool(rocketLaunchAnimatorVariable, true);
-            destroyLanding = GetRocketDestination2();
+            destroyLanding = GetRocketDestination();
             Invoke("LaunchRocket", deletingStageDelay);
         }
         if (destroyLanding != Vector3.zero)

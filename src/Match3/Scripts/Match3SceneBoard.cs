@@ -236,8 +236,8 @@ public class Match3SceneBoard
         // проверяем есть ли выше ячейки фигуры что двигаются
         for (var dy = y - 1; dy >= 0; dy--)
         {
-            var cell = this[x, dy].GetFigure();
-            if (cell != null && cell.isMoving && cell.transform.position.y > this[x, y].transform.position.y)
+            var figure = this[x, dy].GetFigure();
+            if (figure != null && figure.isMoving && figure.transform.position.y > this[x, y].transform.position.y)
                 return false;
         }
 
@@ -760,8 +760,8 @@ public class Match3SceneBoard
         {
             for (var dy = -3; dy <= 3; dy++)
             {
-                var a = Mathf.Abs(dx) + Mathf.Abs(dy);
-                if (a < 1 || a > 4)
+                var distance = Mathf.Abs(dx) + Mathf.Abs(dy);
+                if (distance < 1 || distance > 4)
                     continue;
                 
                 var f = this.GetFigure(centerCell.X + dx, centerCell.Y + dy);
@@ -778,9 +778,9 @@ public class Match3SceneBoard
         {
             for (var dy = -1; dy <= 1; dy++)
             {
-                var b = this[centerCell.X + dx, centerCell.Y + dy];
-                if (b != null)
-                    yield return b;
+                var cell = this[centerCell.X + dx, centerCell.Y + dy];
+                if (cell != null)
+                    yield return cell;
             }
         }
     }

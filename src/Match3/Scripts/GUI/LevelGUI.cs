@@ -29,9 +29,8 @@ public class LevelGUI : MonoBehaviour
         _scene = scene;
         _hasMud = scene.mudWafferNeed > 0;
 
-        foreach (var bonusButton in GetComponentsInChildren<BonusButtonController>(true))
+        foreach (var button in GetComponentsInChildren<BonusButtonController>(true))
         {
-            var button = bonusButton;
             button.controller = scene;
             button.OpenDialog = index => OpenBoosterDialog(button);
             button.UpdateSate();

@@ -1031,19 +1031,19 @@ public class Match3SceneProp : MonoBehaviour
             return false;
         }
 
-        GameObject secretPrefab = Match3FigureCollection.allFigureList.GetCross(figure.gameObject);
+        GameObject crossPrefab = Match3FigureCollection.allFigureList.GetCross(figure.gameObject);
 
         if (animatorCreateComboFX != null)
         {
             animatorCreateComboFX.ReplaceFigureByBonus(figure, () =>
             {
                 Debug.LogFormat("finish ReplaseFigureByBonus");
-                figure.ReplaceOnBoard(secretPrefab.GetComponent<Match3FigureProp>(), false);
+                figure.ReplaceOnBoard(crossPrefab.GetComponent<Match3FigureProp>(), false);
             });
         }
         else
         {
-            figure.ReplaceOnBoard(secretPrefab.GetComponent<Match3FigureProp>(), false);
+            figure.ReplaceOnBoard(crossPrefab.GetComponent<Match3FigureProp>(), false);
         }
 
         if (LevelSound.instance != null)
@@ -1256,20 +1256,20 @@ public class Match3SceneProp : MonoBehaviour
         {
             blockPrefab = newPrefab;
 
-            List<Match3FigureProp> riffleList = new List<Match3FigureProp>(secretPrefabList);
+            List<Match3FigureProp> candidateList = new List<Match3FigureProp>(secretPrefabList);
             // если выбрана была блокирующая фишка, то выбираем "правильную"
-            newPrefab = riffleList[UnityEngine.Random.Range(0, riffleList.Count)];
+            newPrefab = candidateList[UnityEngine.Random.Range(0, candidateList.Count)];
             while ((newPrefab.IsBlock || !newPrefab.IsCanMove)
-                && riffleList.Count > 0)
+                && candidateList.Count > 0)
             {
-                riffleList.Remove(newPrefab);
-                if (riffleList.Count == 0)
+                candidateList.Remove(newPrefab);
+                if (candidateList.Count == 0)
                 {
                     break;
                 }
-                newPrefab = riffleList[UnityEngine.Random.Range(0, riffleList.Count)];
+                newPrefab = candidateList[UnityEngine.Random.Range(0, candidateList.Count)];
             }
-            if (riffleList.Count == 0)
+            if (candidateList.Count == 0)
             {
                 Debug.LogError("CreateSecert: secretPrefabList - только блокирующие фишки");
                 return null;
@@ -1550,21 +1550,21 @@ public class Match3SceneProp : MonoBehaviour
         }
 
         Match3FigureProp maxComboFigure = movingFigure;
-        foreach (Match3FigureProp locoFigure in board.GetEveryFigure())
+        foreach (Match3FigureProp figure in board.GetEveryFigure())
         {
-            if (!locoFigure.needCheckCombo)
+            if (!figure.needCheckCombo)
             {
                 continue;
             }
-            if (locoFigure.ID != movingFigure.ID)
+            if (figure.ID != movingFigure.ID)
             {
                 continue;
             }
-            int count = board.CheckComboAfterMove(locoFigure, locoFigure.parentCell);
+            int count = board.CheckComboAfterMove(figure, figure.parentCell);
             if (count > maxCombo)
             {
                 maxCombo = count;
-                maxComboFigure = locoFigure;
+                maxComboFigure = figure;
             }
         }
 
