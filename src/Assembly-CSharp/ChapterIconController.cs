@@ -21,7 +21,7 @@ public class ChapterIconController : MonoBehaviour
     {
         Debug.LogFormat("LoadChapterScene ({0} lvl)", LevelIndex);
 
-        var sceneName = GameController.Instance.ChapterList[LevelIndex / 20];
+        var sceneName = GameController.Instance.ChapterList[LevelIndex / GameController.levelInChapter];
         if (string.IsNullOrEmpty(sceneName))
         {
             return false;

@@ -79,7 +79,7 @@ public class Match3BoardCellProp : MonoBehaviour
     {
         var fig = GetFigure();
         if (null == fig)
-            return -2;
+            return Match3FigureProp.DeletedID;
         return fig.ID;
     }
 
@@ -162,7 +162,7 @@ public class Match3BoardCellProp : MonoBehaviour
         croppedObject.transform.position = topLeft;
         croppedObject.transform.parent = spriteToCrop.transform.parent;
         croppedObject.transform.localScale = spriteToCrop.transform.localScale;
-        croppedObject.GetComponent<Renderer>().sortingLayerName = "BoardBlock";
+        croppedObject.GetComponent<Renderer>().sortingLayerName = Match3FigureProp.blockSortLayerStr;
         croppedObject.transform.parent = spriteToCrop.transform;
     }
 

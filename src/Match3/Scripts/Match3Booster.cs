@@ -8,7 +8,7 @@ public class Match3Booster
     const int maxCount = 3;
 
     readonly Match3FigureProp[] prefabList;
-    int count = 3;
+    int count = maxCount;
 
     public Match3Booster(Match3BoosterButton button)
     {

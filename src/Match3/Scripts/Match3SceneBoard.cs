@@ -71,7 +71,7 @@ public class Match3SceneBoard
     {
         var cell = this[x, y];
         if (cell == null)
-            return -2;
+            return Match3FigureProp.DeletedID;
         return cell.GetColorID();
     }
 

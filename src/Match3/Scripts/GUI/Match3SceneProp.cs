@@ -137,7 +137,7 @@ public class Match3SceneProp : MonoBehaviour
     private bool isAlreadyWin;
 
     public int[] StarsAwardValues = new int[3];
-    public int paintJarID = -10;
+    public int paintJarID = Match3FigureProp.UnColorID;
 
     private readonly List<Match3Booster> boosterList = new List<Match3Booster>(1);
     public bool IsPlayerStage
@@ -1005,12 +1005,12 @@ public class Match3SceneProp : MonoBehaviour
             animatorCreateComboFX.DestroyFigureByBonus(figure, () =>
             {
                 Debug.LogFormat("finish DestroyFigureByBonus");
-                figure.DeleteFromBoard(-10);
+                figure.DeleteFromBoard(Match3FigureProp.UnColorID);
             });
         }
         else
         {
-            figure.DeleteFromBoard(-10);
+            figure.DeleteFromBoard(Match3FigureProp.UnColorID);
         }
 
         if (LevelSound.instance != null)
@@ -1624,7 +1624,7 @@ public class Match3SceneProp : MonoBehaviour
 
         if (countColorCombo > 1)
         {
-            OnAddScore(bonusScoreComboChain * delCount, cell, -10, string.Format("Combo chain {0}+{1} / {2}",
+            OnAddScore(bonusScoreComboChain * delCount, cell, Match3FigureProp.UnColorID, string.Format("Combo chain {0}+{1} / {2}",
                 countDeleteByTurn, delCount, countColorCombo));
         }
 
@@ -2188,7 +2188,7 @@ public class Match3SceneProp : MonoBehaviour
             }
         }
 
-        StartCoroutine(DeleteByList(deleteListCopy, movingFigure == null ? -10 : movingFigure.ID, delayBefore, delayAfter));
+        StartCoroutine(DeleteByList(deleteListCopy, movingFigure == null ? Match3FigureProp.UnColorID : movingFigure.ID, delayBefore, delayAfter));
     }
 
     private IEnumerator DeleteByList(IEnumerable<Match3FigureProp> itemList, int comboColorID, float delayBefore, float delayAfter)
