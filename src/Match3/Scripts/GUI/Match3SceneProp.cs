@@ -26,7 +26,7 @@ public class Match3SceneProp : MonoBehaviour
     const int bonusScoreRuleSuperFugure = 1000; // очков за удаление фишки с эффектом
     const int bonusScoreRuleCombo = 5000;       // очков за спец комбо указанной в правилах лвл
 
-    // какое количество фишек надо удалить, чтобы получить компliment
+    // какое количество фишек надо удалить, чтобы получить комплимент
     const int delCountComplimentBravo = 12;
     const int delCountComplimentAmazing = 24;
     const int delCountComplimentIncredibly = 36;
